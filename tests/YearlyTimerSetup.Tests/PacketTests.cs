@@ -1,19 +1,12 @@
 using System.Linq;
 using System.Text;
+using A4500BStandIn;
 using Xunit;
 
 namespace YearlyTimerSetup.Tests
 {
     public class PacketTests
     {
-        // an answer as the controller sends it, before escaping
-        static byte[] Answer(byte[] command, byte[] data, byte counter = 1)
-        {
-            byte[] packet = new byte[] { 0x7E }.Concat(Encoding.ASCII.GetBytes("99999990000000")).Concat(new[] { counter })
-                .Concat(command).Concat(new[] { (byte)(data.Length / 256), (byte)(data.Length % 256) }).Concat(data).ToArray();
-            return packet.Concat(new[] { CRC8.ComputeChecksum(packet) }).ToArray();
-        }
-
         [Fact]
         public void Crc8HasItsCheckValue()
         {
@@ -63,33 +56,33 @@ namespace YearlyTimerSetup.Tests
         [Fact]
         public void SerialResponseReadsTheAnswers()
         {
-            SerialResponse poll = new SerialResponse(Answer(new byte[] { 0x63, 0x50, 0x00 }, Encoding.ASCII.GetBytes(@"A4500B\S/W 1.0")));
+            SerialResponse poll = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x63, 0x50, 0x00 }, Encoding.ASCII.GetBytes(@"A4500B\S/W 1.0")));
             Assert.True(poll.Success);
             Assert.Equal((SerialResponse.enumResponseType.Poll, SerialResponse.enumACKNAK.ACK, SerialResponse.enumPowerState.On),
                 (poll.ResponseType, poll.ACKType, poll.MainPower));
             Assert.Equal(("A4500B", "1.0", "Poll ACK"), (poll.DevicePartNumber, poll.DeviceFirmwareVersion, poll.Description));
 
-            SerialResponse password = new SerialResponse(Answer(new byte[] { 0x62, 0x50, 0x02 }, new byte[0]));
+            SerialResponse password = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x62, 0x50, 0x02 }, new byte[0]));
             Assert.Equal((true, false, false, SerialResponse.enumACKNAK.NAK), (password.IsPasswordFail, password.IsBusy, password.Success, password.ACKType));
             Assert.Equal("Bad packet with error: ", password.Description);
 
-            SerialResponse busy = new SerialResponse(Answer(new byte[] { 0x62, 0x14, 0x06 }, new byte[] { 0x42 }));
+            SerialResponse busy = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x62, 0x14, 0x06 }, new byte[] { 0x42 }));
             Assert.Equal((true, true, false), (busy.IsBusy, busy.Success, busy.IsPasswordFail));
 
-            SerialResponse size = new SerialResponse(Answer(new byte[] { 0x63, 0x14, 0x06 }, new byte[] { 0, 1, 0, 2 }));
+            SerialResponse size = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x63, 0x14, 0x06 }, new byte[] { 0, 1, 0, 2 }));
             Assert.Equal((SerialResponse.enumResponseType.File, SerialResponse.enumFileOperation.RequestFileSize, 65538),
                 (size.ResponseType, size.FileOperationType, size.FileSize));
             Assert.Equal("Request File Size ACK with file size of 65538 bytes", size.Description);
             Assert.Equal(SerialResponse.enumFileOperation.DeleteFile,
-                new SerialResponse(Answer(new byte[] { 0x63, 0x44, 0x00 }, new byte[0])).FileOperationType);
-            Assert.Equal("Send File Contents ACK", new SerialResponse(Answer(new byte[] { 0x63, 0x14, 0x03 }, new byte[0], 4)).Description);
+                new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x63, 0x44, 0x00 }, new byte[0])).FileOperationType);
+            Assert.Equal("Send File Contents ACK", new SerialResponse(ControllerStandIn.Packet(4, new byte[] { 0x63, 0x14, 0x03 }, new byte[0])).Description);
 
-            SerialResponse power = new SerialResponse(Answer(new byte[] { 0x63, 0x24, 0x01 }, new byte[0]));
+            SerialResponse power = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x63, 0x24, 0x01 }, new byte[0]));
             Assert.Equal((SerialResponse.enumPowerOperation.Get, SerialResponse.enumPowerState.On, "Power Get ACK On"),
                 (power.PowerType, power.Power, power.Description));
-            Assert.Equal("Power Set ACK Off", new SerialResponse(Answer(new byte[] { 0x63, 0x23, 0x00 }, new byte[0])).Description);
+            Assert.Equal("Power Set ACK Off", new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x63, 0x23, 0x00 }, new byte[0])).Description);
 
-            SerialResponse time = new SerialResponse(Answer(new byte[] { 0x63, 0x54, 0x02 }, new byte[] { 10, 20, 30, 3, 9, 12, 26 }));
+            SerialResponse time = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x63, 0x54, 0x02 }, new byte[] { 10, 20, 30, 3, 9, 12, 26 }));
             Assert.Equal((SerialResponse.enumTime.Get, "Get Time ACK with 10:20:30 Wednesday"), (time.TimeType, time.Description));
         }
 
@@ -100,7 +93,7 @@ namespace YearlyTimerSetup.Tests
             Assert.Equal((false, "Less than 22 bytes"), (shortPacket.IsComplete, shortPacket.ErrorDescription));
 
             // a data length of 10 with only 3 bytes of data behind it
-            byte[] cut = Answer(new byte[] { 0x63, 0x14, 0x07 }, new byte[10]).Take(25).ToArray();
+            byte[] cut = ControllerStandIn.Packet(1, new byte[] { 0x63, 0x14, 0x07 }, Encoding.ASCII.GetBytes("ABCDEFGHIJ")).Take(25).ToArray();
             SerialResponse cutPacket = new SerialResponse(cut);
             Assert.Equal((false, false, "Packet Extraction failed"), (cutPacket.IsComplete, cutPacket.Success, cutPacket.ErrorDescription));
             Assert.Equal("Bad packet with error: Packet Extraction failed", cutPacket.Description);
