@@ -50,6 +50,15 @@ namespace YearlyTimerSetup.GovEvents
         {
             List<Event> l = new List<Event>();
 
+            using (XmlReader reader = XmlReader.Create(GlobalConfig.GovEventsLocation))
+            {
+                AusgovEvents document = (AusgovEvents)new XmlSerializer(typeof(AusgovEvents)).Deserialize(reader);
+                foreach (Jurisdiction jurisdiction in document.Jurisdiction)
+                {
+                    l.AddRange(jurisdiction.Events.Event);
+                }
+            }
+
             return l;
         }
     }

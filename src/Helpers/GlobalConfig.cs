@@ -11,6 +11,9 @@ namespace YearlyTimerSetup
         public static string defaultsFile {get;set;} = "defaults.cfg";
         public static string defaultsWarningLine {get;set;} = "YearlyTimerSetup defaults - do not edit";
         
+        // the public holidays document: a file path or a URL
+        public static string GovEventsLocation {get;set;} = "ausgovEvents.xml";
+        
         public static Color DayBgColour {get;set;} = Color.White;
         public static Color DayLegendBgColour {get;set;} = Color.LightGray;
         public static Color TitleBgColour {get;set;} = Color.SteelBlue;
