@@ -108,6 +108,10 @@ namespace YearlyTimerSetup.Tests
             CommResult download = A4500B_Serial.DownloadFile("GROUPS\\9.cnf", Ip, controller.Port);
             Assert.False(download.Success);
             Assert.Equal("Failed to get file size", download.DownloadFileResult.ErrorDescription);
+
+            CommResult config = A4500B_Serial.DownloadConfigFile(Ip, controller.Port);
+            Assert.False(config.Success);
+            Assert.Equal("Failed to get file size", config.DownloadFileResult.ErrorDescription);
         }
 
         [Fact]
