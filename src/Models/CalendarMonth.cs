@@ -7,13 +7,13 @@ namespace YearlyTimerSetup
         public int RowIndex {get;set;}
         public int ColIndex {get;set;}
         
-        // weeks start on Sunday: the week holding the 1st, then one row from each Sunday after it
+        // weeks start on Sunday: the week holding the 1st when it is no Sunday, then one row from each Sunday
         public int Rows {get; private set;}
         
         public CalendarMonth(DateTime date)
         {
             int daysFromFirstSunday = date.LastDayOfMonth().Day - date.FirstSundayThisMonth().Day + 1;
-            Rows = 1 + (daysFromFirstSunday + 6) / 7;
+            Rows = (date.FirstSundayThisMonth().Day > 1 ? 1 : 0) + (daysFromFirstSunday + 6) / 7;
         }
     }
 }

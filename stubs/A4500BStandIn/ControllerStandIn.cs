@@ -23,7 +23,7 @@ namespace A4500BStandIn
         string sendingPath;
         List<byte> sendingBytes;
         byte[] openedFile;
-        byte openedPart;
+        int openedPart;
         string listingFolder;
         byte[] listing;
         int listingPart;
@@ -154,7 +154,7 @@ namespace A4500BStandIn
                 case 0x1407:
                     if (openedFile == null) return Reply(NAK, command);
                     openedPart++;
-                    return Packet(openedPart, new byte[] { ACK, command[0], command[1] }, Part(openedFile, openedPart - 1));
+                    return Packet((byte)openedPart, new byte[] { ACK, command[0], command[1] }, Part(openedFile, openedPart - 1));
 
                 case 0x4301:
                     if (listing == null || listingFolder != text)

@@ -49,6 +49,7 @@ namespace YearlyTimerSetup.Tests
             Assert.Equal(new DateTime(2028, 2, 1), date.FirstDayOfMonth());
             Assert.Equal(new DateTime(2028, 2, 29), date.LastDayOfMonth());
             Assert.Equal(new DateTime(2028, 2, 6), date.FirstSundayThisMonth());
+            Assert.Equal(new DateTime(2026, 2, 1), new DateTime(2026, 2, 20).FirstSundayThisMonth());
         }
 
         [Fact]

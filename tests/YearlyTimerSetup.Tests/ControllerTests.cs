@@ -30,6 +30,35 @@ namespace YearlyTimerSetup.Tests
             return result.DownloadFileResult.FileData;
         }
 
+        // a controller that sends one given reply on each connection in turn (null: none) and keeps it open until the caller closes it
+        static int ScriptedController(params byte[][] replies)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                foreach (byte[] reply in replies)
+                {
+                    Socket client = listener.AcceptSocket();
+                    new Thread(() =>
+                    {
+                        using (client)
+                        {
+                            try
+                            {
+                                if (reply != null) client.Send(reply);
+                                client.ReceiveTimeout = 5000;
+                                while (client.Receive(new byte[1024]) > 0) { }
+                            }
+                            catch (SocketException) { }
+                        }
+                    }) { IsBackground = true }.Start();
+                }
+                listener.Stop();
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
         [Fact]
         public void PollReadsTheControllerAndRefusesAWrongPassword()
         {
@@ -89,6 +118,11 @@ namespace YearlyTimerSetup.Tests
             Assert.Equal(contents, Text(download));
             Assert.Equal(100, progress.Value);
 
+            // more than 255 parts: the part counter starts again from 0
+            string large = string.Concat(Enumerable.Range(0, 4000).Select(n => n.ToString("D5")));
+            Assert.True(A4500B_Serial.UploadFile("GROUPS\\3.cnf", large, Ip, controller.Port).Success);
+            Assert.Equal(large, Text(A4500B_Serial.DownloadFile("GROUPS\\3.cnf", Ip, controller.Port)));
+
             string onDisk = Path.GetTempFileName();
             try
             {
@@ -112,6 +146,17 @@ namespace YearlyTimerSetup.Tests
             CommResult config = A4500B_Serial.DownloadConfigFile(Ip, controller.Port);
             Assert.False(config.Success);
             Assert.Equal("Failed to get file size", config.DownloadFileResult.ErrorDescription);
+        }
+
+        [Fact]
+        public void ADownloadCutShortIsNoSuccess()
+        {
+            byte[] size = ControllerStandIn.Packet(1, new byte[] { 0x63, 0x14, 0x06 }, new byte[] { 0, 0, 0, 100 });
+            byte[] part = ControllerStandIn.Packet(1, new byte[] { 0x63, 0x14, 0x07 }, Encoding.ASCII.GetBytes(new string('a', 75)));
+            byte[] wrongCounter = ControllerStandIn.Packet(3, new byte[] { 0x63, 0x14, 0x07 }, Encoding.ASCII.GetBytes(new string('b', 25)));
+
+            Assert.False(A4500B_Serial.DownloadFile("GROUPS\\1.cnf", Ip, ScriptedController(null, size, part, wrongCounter)).Success);
+            Assert.False(A4500B_Serial.DownloadConfigFile(Ip, ScriptedController(null, size, part, wrongCounter)).Success);
         }
 
         [Fact]
@@ -204,6 +249,29 @@ namespace YearlyTimerSetup.Tests
 
             Assert.True(A4500B_Serial.DeleteFolderContents("GROUPS", Ip, controller.Port).Success);
             Assert.Equal(new[] { "CONFIG\\A4510.cfg" }, controller.Files.Keys);
+        }
+
+        [Fact]
+        public void APartialReplyIsNoSuccess()
+        {
+            byte[] reply = ControllerStandIn.Packet(1, new byte[] { 0x63, 0x50, 0x00 }, Encoding.ASCII.GetBytes("A4500B\\S/W 1.0"));
+            int port = ScriptedController(reply.Take(12).ToArray(), new byte[] { 0x41, 0x42 });
+            SerialResponse response = A4500B_Serial.SendCommand(Ip, port, A4500B_Serial.CMD_POLL("secret"));
+            Assert.False(response.Success);
+        }
+
+        [Fact]
+        public void ClearingTheRemoteBufferClosesItsConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            A4500B_Serial.ClearRemoteBuffer(Ip, ((IPEndPoint)listener.LocalEndpoint).Port);
+            using (Socket client = listener.AcceptSocket())
+            {
+                client.ReceiveTimeout = 2000;
+                Assert.Equal(0, client.Receive(new byte[16]));
+            }
+            listener.Stop();
         }
 
         [Fact]

@@ -566,7 +566,7 @@ namespace YearlyTimerSetup
             return new SerialResponse()
             {
                 Data = receiveBuffer,
-                Success = true
+                Success = false
             };
         }
 
@@ -629,6 +629,10 @@ namespace YearlyTimerSetup
             {
                 Logger.WriteLog("Exception clearing remote buffer: " + ex.Message);
                 if (socket != null && socket.Connected) socket.Close();
+            }
+            finally
+            {
+                if (socket != null) socket.Close();
             }
         }
 
@@ -716,7 +720,7 @@ namespace YearlyTimerSetup
 
                     Debug.WriteLine("FILES bytes " + ByteArrayAsHexString(result.DownloadFileResult.FileBytes));
 
-                    result.Success = true;
+                    result.Success = !stop;
                     return result;
                 }
                 else
@@ -814,12 +818,12 @@ namespace YearlyTimerSetup
 
                     resultDownloadConfigFile.FileData = Encoding.ASCII.GetString(receivedBytes);
                     resultDownloadConfigFile.FileBytes = receivedBytes;
-                    resultDownloadConfigFile.Success = true;
+                    resultDownloadConfigFile.Success = !stop;
 
                     return new CommResult()
                     {
                         DownloadFileResult = resultDownloadConfigFile,
-                        Success = true
+                        Success = !stop
                     };
                 }
                 else
@@ -891,7 +895,7 @@ namespace YearlyTimerSetup
 
                                     if (sleepForReply > 0) System.Threading.Thread.Sleep(sleepForReply);
 
-                                    byte[] sendBytes = FilePortion(fileBytes, i);
+                                    byte[] sendBytes = FilePortion(fileBytes, totalLength / 75 + 1);
                                     Byte[] sendFileBytes = CMD_SENDFILECONTENTS(sendBytes, i);
                                     Logger.WriteLog(string.Format("Sending {0} bytes in file part {1}: {2}", sendFileBytes.Length, i, ByteArrayAsHexString(sendFileBytes)));
 
@@ -1147,7 +1151,7 @@ namespace YearlyTimerSetup
 
                                     if (sleepForReply > 0) System.Threading.Thread.Sleep(sleepForReply);
 
-                                    byte[] sendBytes = FilePortion(fileBytes, i);
+                                    byte[] sendBytes = FilePortion(fileBytes, totalLength / 75 + 1);
                                     Byte[] sendFileBytes = CMD_SENDFILECONTENTS(sendBytes, i);
                                     Logger.WriteLog(string.Format("Sending {0} bytes in file part {1}: {2}", sendFileBytes.Length, i, ByteArrayAsHexString(sendFileBytes)));
 
@@ -1295,7 +1299,7 @@ namespace YearlyTimerSetup
 
                                     if (result.SleepForReply > 0) System.Threading.Thread.Sleep(result.SleepForReply);
 
-                                    byte[] sendBytes = FilePortion(fileBytes, i);
+                                    byte[] sendBytes = FilePortion(fileBytes, totalLength / 75 + 1);
                                     Byte[] sendFileBytes = CMD_SENDFILECONTENTS(sendBytes, i);
                                     Logger.WriteLog(string.Format("Sending {0} bytes in file part {1}: {2}", sendFileBytes.Length, i, ByteArrayAsHexString(sendFileBytes)));
 
