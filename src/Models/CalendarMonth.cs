@@ -12,8 +12,9 @@ namespace YearlyTimerSetup
         
         public CalendarMonth(DateTime date)
         {
-            int daysFromFirstSunday = date.LastDayOfMonth().Day - date.FirstSundayThisMonth().Day + 1;
-            Rows = (date.FirstSundayThisMonth().Day > 1 ? 1 : 0) + (daysFromFirstSunday + 6) / 7;
+            int firstSunday = date.FirstSundayThisMonth().Day;
+            int daysFromFirstSunday = date.LastDayOfMonth().Day - firstSunday + 1;
+            Rows = (firstSunday > 1 ? 1 : 0) + (daysFromFirstSunday + 6) / 7;
         }
     }
 }
