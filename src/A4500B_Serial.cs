@@ -149,11 +149,11 @@ namespace YearlyTimerSetup
 
         public static void ComparePackets(byte[] oldPacket, byte[] newPacket)
         {
-            Boolean isDifferent = true;
+            Boolean isSame = true;
 
             if (oldPacket.Length != newPacket.Length)
             {
-                isDifferent = false;
+                isSame = false;
             }
             else
             {
@@ -161,12 +161,12 @@ namespace YearlyTimerSetup
                 {
                     if (oldPacket[i] != newPacket[i])
                     {
-                        isDifferent = false;
+                        isSame = false;
                         break;
                     }
                 }
 
-                if (!isDifferent)
+                if (!isSame)
                 {
                     Debug.WriteLine("******************************************");
                     Debug.WriteLine("Old: " + ByteArrayAsHexString(oldPacket));

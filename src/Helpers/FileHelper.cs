@@ -50,10 +50,10 @@ namespace YearlyTimerSetup
                 string dls = "0";
                 string eg = "";
                 
-                DayLabel db = EventGroups.SelectMany(x=>x.DayLabels).Where(p=>p.Date == theDate).FirstOrDefault();
-                if(db != null)
+                DayLabel dayLabel = EventGroups.SelectMany(x=>x.DayLabels).Where(p=>p.Date == theDate).FirstOrDefault();
+                if(dayLabel != null)
                 {
-                    eg = db.EventGroup == null ? "" : db.EventGroup.EventGroupName;
+                    eg = dayLabel.EventGroup == null ? "" : dayLabel.EventGroup.EventGroupName;
                 }
                 
                 DaylightSaving ds = DaylightSavings.Where(p=>p.Date == theDate).FirstOrDefault();

@@ -101,14 +101,14 @@ namespace YearlyTimerSetup
         
         public EventGroup Clone()
         {
-            EventGroup ev = new EventGroup();
+            EventGroup clone = new EventGroup();
             string newBaseName = this.EventGroupName.Length > 10 ? this.EventGroupName.Substring(0,10) : this.EventGroupName;
             
             for(int i = 1; i <= 99; i++)
             {
                 if(!Globals.EventGroups.Any(e=>e.EventGroupName == string.Format("{0}{1}",newBaseName, i)))
                 {
-                    ev.EventGroupName = string.Format("{0}{1}",newBaseName, i);
+                    clone.EventGroupName = string.Format("{0}{1}",newBaseName, i);
                     break;
                 }
             }
@@ -116,9 +116,9 @@ namespace YearlyTimerSetup
             foreach(Event e in this.Events)
             {
                 Event eClone = e.Clone();
-                ev.AddEvent(eClone);
+                clone.AddEvent(eClone);
             }
-            return ev;
+            return clone;
         }
         
         public enum BringForwardType
@@ -175,9 +175,9 @@ namespace YearlyTimerSetup
         {
             List<DateTime> dts = new List<DateTime>();
             
-            foreach(DayLabel td in this.DayLabels.Where(d=>d.Date != null))
+            foreach(DayLabel dayLabel in this.DayLabels.Where(d=>d.Date != null))
             {
-                DateTime? newDate = td.Date;
+                DateTime? newDate = dayLabel.Date;
                 
                 switch(bringForwardType)
                 {
@@ -207,20 +207,20 @@ namespace YearlyTimerSetup
             
             int dayOfWeekInt = (int) OriginalDate.DayOfWeek;
 
-            DateTime firstMDate = new DateTime(OriginalDate.Year, OriginalDate.Month, 1).AddMonths(months);
-            int firstMDateDayOfWeek = (int) firstMDate.DayOfWeek;
+            DateTime firstOfMonth = new DateTime(OriginalDate.Year, OriginalDate.Month, 1).AddMonths(months);
+            int firstOfMonthDayOfWeek = (int) firstOfMonth.DayOfWeek;
             
-            int xDaysToDoW = 0;
+            int daysToDayOfWeek = 0;
             
-            if(dayOfWeekInt != firstMDateDayOfWeek)
+            if(dayOfWeekInt != firstOfMonthDayOfWeek)
             {
-                xDaysToDoW = (dayOfWeekInt > firstMDateDayOfWeek) ? dayOfWeekInt - firstMDateDayOfWeek : (7- (firstMDateDayOfWeek - dayOfWeekInt));      
+                daysToDayOfWeek = (dayOfWeekInt > firstOfMonthDayOfWeek) ? dayOfWeekInt - firstOfMonthDayOfWeek : (7- (firstOfMonthDayOfWeek - dayOfWeekInt));      
             }
             
-            DateTime firstRequiredDayofWeek = firstMDate.AddDays(xDaysToDoW);
+            DateTime firstRequiredDayofWeek = firstOfMonth.AddDays(daysToDayOfWeek);
             DateTime requiredDayofWeek = firstRequiredDayofWeek.AddDays(7*(occurence-1));
             
-            if(requiredDayofWeek.Month != firstMDate.Month) return null;
+            if(requiredDayofWeek.Month != firstOfMonth.Month) return null;
 
             return requiredDayofWeek;
         }
