@@ -72,14 +72,12 @@ namespace YearlyTimerSetup
         {
             get
             {
-                string strReturn = string.Format("{0} {1:00}/{2:00}/{3:0000} {4:00}:{5:00}:{6:00}", this.DayOfWeek, this.Day, this.Month, this.Year + 2000, this.Hour, this.Minute, this.Second);
-                return strReturn;
+                return string.Format("{0} {1:00}/{2:00}/{3:0000} {4:00}:{5:00}:{6:00}", this.DayOfWeek, this.Day, this.Month, this.Year + 2000, this.Hour, this.Minute, this.Second);
             }
         }
         public void Tick()
         {
-            DateTime newTime = GetCurrentDate();
-            newTime = newTime.AddSeconds(1);
+            DateTime newTime = GetCurrentDate().AddSeconds(1);
             this.Year = (byte)(newTime.Year - 2000);
             this.Month = (byte)newTime.Month;
             this.Day = (byte)newTime.Day;
@@ -90,14 +88,13 @@ namespace YearlyTimerSetup
         public static A4500BTime Now()
         {
             DateTime theTime = DateTime.Now;
-            A4500BTime theReturnValue = new A4500BTime()
+            return new A4500BTime()
             { Hour = (byte)theTime.Hour, 
               Minute = (byte)theTime.Minute,
               Second = (byte)theTime.Second, 
               Day = (byte)theTime.Day, 
               Month = (byte)theTime.Month, 
               Year = (byte)(theTime.Year - 2000) };
-            return theReturnValue;
         }
     }
 }

@@ -200,7 +200,7 @@ namespace YearlyTimerSetup
 
             ComparePackets(fixedArray, generated);
 
-            return MakePacket(CommandType.PowerCheck);
+            return generated;
         }
 
         public static byte[] CMD_SET_POWER(bool switchOn)
@@ -676,7 +676,7 @@ namespace YearlyTimerSetup
                         receivedData = SendCommand(ipAddress, port, command);
                         if (receivedData.IsBusy) return new CommResult() { Busy = true };
 
-                        int thisProgress = (int)((double)i / (double)numParts * 90.0);
+                        int thisProgress = (int)((double)i / numParts * 90.0);
                         UpdateProgressBar(progressBar, thisProgress + 10);
 
                         if (receivedData.Success && i == receivedData.TransmissionCounter)
@@ -780,7 +780,7 @@ namespace YearlyTimerSetup
 
                         if (receivedData.IsBusy) return new CommResult() { Busy = true };
 
-                        int thisProgress = (int)((double)i / (double)numParts * 90.0);
+                        int thisProgress = (int)((double)i / numParts * 90.0);
                         UpdateProgressBar(progressBar, thisProgress + 10);
 
                         if (receivedData.Success && i == receivedData.TransmissionCounter)
@@ -902,7 +902,7 @@ namespace YearlyTimerSetup
                                     Logger.WriteLog("Sending: "+Encoding.ASCII.GetString(sendFileBytes));
                                     receivedData = SendCommand(ipAddress, port, sendFileBytes, timeout, 1024, sleepForReply);
 
-                                    int thisProgress = (int)((double)i / (double)numParts * 90.0);
+                                    int thisProgress = (int)((double)i / numParts * 90.0);
                                     UpdateProgressBar(progressBar, thisProgress + 10);
 
                                     if (receivedData.Success && receivedData.FileOperationType == SerialResponse.enumFileOperation.Contents && i == receivedData.TransmissionCounter)
@@ -1159,7 +1159,7 @@ namespace YearlyTimerSetup
                                     receivedData = SendCommand(ipAddress, port, sendFileBytes, timeout, 1024, sleepForReply);
                                     if(receivedData.IsBusy) return new CommResult() { Busy=true} ;
 
-                                    int thisProgress = (int)((double)i / (double)numParts * 90.0);
+                                    int thisProgress = (int)((double)i / numParts * 90.0);
                                     UpdateProgressBar(progressBar, thisProgress + 10);
 
                                     if (receivedData.Success && receivedData.FileOperationType == SerialResponse.enumFileOperation.Contents && i == receivedData.TransmissionCounter)
@@ -1306,7 +1306,7 @@ namespace YearlyTimerSetup
                                     Logger.WriteLog("Sending: "+Encoding.ASCII.GetString(sendFileBytes));
                                     receivedData = SendCommand(result.IpAddress, result.Port, sendFileBytes, result.Timeout, 1024, result.SleepForReply);
 
-                                    int thisProgress = (int)((double)i / (double)numParts * 90.0);
+                                    int thisProgress = (int)((double)i / numParts * 90.0);
                                     worker.ReportProgress(thisProgress + 10);
 
                                     if (receivedData.Success && receivedData.FileOperationType == SerialResponse.enumFileOperation.Contents && i == receivedData.TransmissionCounter)
@@ -1462,7 +1462,7 @@ namespace YearlyTimerSetup
                 if (receivedData.DataString != null && receivedData.DataString == "No File found in Folder")
                 {
                     resultDownloadFileResult.Success = true;
-                    Logger.WriteLog(receivedData.DataString??"");
+                    Logger.WriteLog(receivedData.DataString);
                 }
                 else
                 {
@@ -1562,7 +1562,7 @@ namespace YearlyTimerSetup
             Byte testChecksum = CRC8.ComputeChecksum(getTimeCommand.Take(getTimeCommand.Length - 1).ToArray());
             Logger.WriteLog("CRC: " + testChecksum.ToString("X2"));
 
-            SerialResponse receivedData = SendCommand(ipAddress, port, CMD_REQUESTTIME(), timeout, bufferSize);
+            SerialResponse receivedData = SendCommand(ipAddress, port, getTimeCommand, timeout, bufferSize);
             if (receivedData.IsBusy) return new CommResult() { Busy = true };
 
             if (receivedData.Success && receivedData.ResponseType == SerialResponse.enumResponseType.Time && receivedData.TimeType == SerialResponse.enumTime.Get && receivedData.ACKType == SerialResponse.enumACKNAK.ACK)
@@ -1656,7 +1656,7 @@ namespace YearlyTimerSetup
                 if (bytes.Length >= (start + 21))
                 {
                     int dataLength = 256 * bytes[start + 19] + bytes[start + 20];
-                    int length = (21) + dataLength + 1;
+                    int length = 21 + dataLength + 1;
                     Logger.WriteLog(string.Format("Data length is {0} and packet length is {1}", dataLength, length));
                     if (bytes.Length >= (start + length))
                     {

@@ -202,7 +202,7 @@ namespace YearlyTimerSetup
             }
         }
 
-        public byte ComputedCRC { get { return CRC8.ComputeChecksum(RawBytes.Take(CRCIndex).ToArray()); ; } }
+        public byte ComputedCRC { get { return CRC8.ComputeChecksum(RawBytes.Take(CRCIndex).ToArray()); } }
         public bool CRCOK { get { return ComputedCRC == CRC; } }
         public bool IsBusy { get { return ACKType == enumACKNAK.NAK && DataLength > 0 && Data[0] == 0x42; } }
         public bool IsPasswordFail { get { return ACKType == enumACKNAK.NAK && CommandBytes[2] == 0x02; } }
@@ -238,8 +238,7 @@ namespace YearlyTimerSetup
             {
                 if (DataLength == 0)
                     return null;
-                string s = Encoding.ASCII.GetString(Data);
-                return s;
+                return Encoding.ASCII.GetString(Data);
             }
         }
         public string Time

@@ -36,7 +36,7 @@ namespace YearlyTimerSetup
         public static DateTime FirstSundayThisMonth(this DateTime date)
         {
             DateTime firstDayOfMonth = new DateTime(date.Year, date.Month, 1);
-            return firstDayOfMonth.AddDays((7 - (int)(new DateTime(date.Year, date.Month, 1).DayOfWeek)) % 7);
+            return firstDayOfMonth.AddDays((7 - (int)firstDayOfMonth.DayOfWeek) % 7);
         }
         
         public static int PerceivedBrightness(this Color c) {

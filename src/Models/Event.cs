@@ -66,14 +66,13 @@ namespace YearlyTimerSetup
         
         public Event Clone()
         {
-            Event clone = new Event
+            return new Event
             {
                 Duration = this.Duration,
                 EventTime = this.EventTime,
                 Name = this.Name,
                 Output = this.Output
             };
-            return clone;
         }
     }
 }
