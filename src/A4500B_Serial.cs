@@ -739,7 +739,7 @@ namespace YearlyTimerSetup
 
         public static CommResult DownloadConfigFile(string ipAddress, Int32 port, Int32 timeout = 3000, Int32 bufferSize = 1024, Int32 sleepForReply = 0, ProgressBar progressBar = null)
         {
-            string filename = "CONFIG\\A4510.cfg";
+            string filename = "CONFIG\\" + GlobalConfig.ConfigFileName;
             DownloadFileResult resultDownloadConfigFile = new DownloadFileResult();
 
             ResetProgressBar(progressBar);

@@ -159,7 +159,7 @@ namespace YearlyTimerSetup
                 int p = 1;
                 foreach(EventGroup eg in EventGroups)
                 {
-                    string targetFile = Path.Combine(targetFolder, p.ToString() + ".cnf");
+                    string targetFile = Path.Combine(targetFolder, p.ToString() + GlobalConfig.eventFileAppend);
                     
                     string config = GetEventGroupString(eg);
                 
