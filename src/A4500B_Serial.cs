@@ -628,7 +628,6 @@ namespace YearlyTimerSetup
             catch (Exception ex)
             {
                 Logger.WriteLog("Exception clearing remote buffer: " + ex.Message);
-                if (socket != null && socket.Connected) socket.Close();
             }
             finally
             {
