@@ -89,7 +89,7 @@ namespace YearlyTimerSetup
         
         public void AddDates(DateTime StartDate, DateTime EndDate, DayOfWeek[] DaysOfWeek)
         {
-            if(EndDate <= StartDate) return;
+            if(EndDate < StartDate) return;
             int diff = EndDate.Subtract(StartDate).Days + 1;
             
             this.Dates.AddRange(

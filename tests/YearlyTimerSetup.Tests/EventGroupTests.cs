@@ -82,7 +82,8 @@ namespace YearlyTimerSetup.Tests
             Assert.Equal(new[] { 2, 6, 9, 13 }, group.Dates.Select(d => d.Day));
 
             group.AddDates(new DateTime(2026, 3, 6), new DateTime(2026, 3, 6), days);
-            Assert.Equal(4, group.Dates.Count);
+            Assert.Equal(new DateTime(2026, 3, 6), group.Dates.Last());
+            Assert.Equal(5, group.Dates.Count);
         }
 
         [Fact]
