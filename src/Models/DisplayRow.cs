@@ -50,6 +50,7 @@ namespace YearlyTimerSetup
                     rows.Add(row);
                 }
             }
+            if(row.Months.Count == 0) rows.Remove(row);
             
             return rows;
         }

@@ -19,6 +19,9 @@ namespace YearlyTimerSetup.Tests
             CalendarMonth august = rows[2].Months.Single();
             Assert.Equal((6, 2, 0), (august.Rows, august.RowIndex, august.ColIndex));
             Assert.Equal((1, 2), (rows[1].Months[2].RowIndex, rows[1].Months[2].ColIndex));
+
+            // twelve months fill four columns exactly
+            Assert.Equal(new[] { 4, 4, 4 }, DisplayRow.GetDisplayRows(new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), 4).Select(r => r.Months.Count));
         }
 
         [Fact]
