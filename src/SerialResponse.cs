@@ -288,7 +288,7 @@ namespace YearlyTimerSetup
 
         public string Description { get
             {
-                if (!Success)
+                if (!IsComplete)
                 {
                     return "Bad packet with error: " + ErrorDescription;
                 }

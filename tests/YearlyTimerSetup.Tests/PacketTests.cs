@@ -64,7 +64,7 @@ namespace YearlyTimerSetup.Tests
 
             SerialResponse password = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x62, 0x50, 0x02 }, new byte[0]));
             Assert.Equal((true, false, false, SerialResponse.enumACKNAK.NAK), (password.IsPasswordFail, password.IsBusy, password.Success, password.ACKType));
-            Assert.Equal("Bad packet with error: ", password.Description);
+            Assert.Equal("Poll NAK", password.Description);
 
             SerialResponse busy = new SerialResponse(ControllerStandIn.Packet(1, new byte[] { 0x62, 0x14, 0x06 }, new byte[] { 0x42 }));
             Assert.Equal((true, true, false), (busy.IsBusy, busy.Success, busy.IsPasswordFail));
