@@ -165,14 +165,14 @@ namespace YearlyTimerSetup
                         break;
                     }
                 }
+            }
 
-                if (!isSame)
-                {
-                    Debug.WriteLine("******************************************");
-                    Debug.WriteLine("Old: " + ByteArrayAsHexString(oldPacket));
-                    Debug.WriteLine("New: " + ByteArrayAsHexString(newPacket));
-                    Debug.WriteLine("******************************************");
-                }
+            if (!isSame)
+            {
+                Debug.WriteLine("******************************************");
+                Debug.WriteLine("Old: " + ByteArrayAsHexString(oldPacket));
+                Debug.WriteLine("New: " + ByteArrayAsHexString(newPacket));
+                Debug.WriteLine("******************************************");
             }
 
         }

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text;
 using A4500BStandIn;
@@ -40,6 +42,18 @@ namespace YearlyTimerSetup.Tests
             Assert.Equal((0, true), (read.DataLength, read.CRCOK));
             read = new SerialResponse(A4500B_Serial.CMD_POLL("secret"));
             Assert.Equal("secret", read.DataString);
+        }
+
+        [Fact]
+        public void ComparePacketsReportsPacketsOfAnotherLength()
+        {
+            StringWriter output = new StringWriter();
+            TextWriterTraceListener listener = new TextWriterTraceListener(output);
+            Trace.Listeners.Add(listener);
+            A4500B_Serial.ComparePackets(new byte[] { 0x7E }, new byte[] { 0x7E, 0x01 });
+            Trace.Listeners.Remove(listener);
+            listener.Flush();
+            Assert.Contains("New: 7e,01,", output.ToString());
         }
 
         [Fact]
