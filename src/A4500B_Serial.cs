@@ -428,7 +428,7 @@ namespace YearlyTimerSetup
         static Socket GetSocket(String ipAddress, Int32 port, Int32 timeout)
         {
 
-            Socket socket;
+            Socket socket = null;
             try
             {
                 // Create the socket;
@@ -456,6 +456,7 @@ namespace YearlyTimerSetup
             catch (Exception ex)
             {
                 Logger.WriteLog("Exception: " + ex.Message);
+                if (socket != null) socket.Close();
                 return null;
             }
         }
