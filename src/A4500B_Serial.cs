@@ -17,6 +17,7 @@ namespace YearlyTimerSetup
     public static class A4500B_Serial
     {
         public static Boolean BusyOp { get; set; }
+        static readonly object busyLock = new object();
 
         //  COMMAND CODES
 
@@ -471,9 +472,12 @@ namespace YearlyTimerSetup
         /// <returns></returns>
         public static SerialResponse SendCommand(string ipAddress, Int32 port, Byte[] command, Int32 timeout = 3000, Int32 bufferSize = 1024, Int32 sleepForReply = 0)
         {
-            if (BusyOp) return new SerialResponse() { Success = false, SocketBusy = true };
+            lock (busyLock)
+            {
+                if (BusyOp) return new SerialResponse() { Success = false, SocketBusy = true };
 
-            BusyOp = true;
+                BusyOp = true;
+            }
             Socket socket = null;
             Byte[] receiveBuffer = new Byte[bufferSize];
             try
